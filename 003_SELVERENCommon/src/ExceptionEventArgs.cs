@@ -1,0 +1,26 @@
+using System;
+
+namespace SELVEREN.Common
+{
+    public class ExceptionEventArgs : EventArgs
+    {
+        public ExceptionEventArgs(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        public Exception Exception
+        {
+            get
+            {
+                return _exception;
+            }
+            private set
+            {
+                _exception = value;
+            }
+        }
+
+        private Exception _exception;
+    }
+}

@@ -1,0 +1,8 @@
+namespace SELVEREN.Common.Licensing
+{
+    public enum LicenseSource
+    {
+        Production,
+        Development
+    }
+}

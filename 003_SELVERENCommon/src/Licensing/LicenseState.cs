@@ -1,0 +1,10 @@
+namespace SELVEREN.Common.Licensing
+{
+    public enum LicenseState
+    {
+        NotLicensed,
+        InvalidSerialNumber,
+        Expired,
+        Active
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SELVEREN.Common.Web
+{
+    public class WebServerUnavailableException : Exception
+    {
+        public WebServerUnavailableException(string message)
+            : base(message)
+        { }
+    }
+}

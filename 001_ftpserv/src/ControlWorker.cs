@@ -46,7 +46,7 @@ namespace ftpserv
 		/// </summary>
 		public void Dispose()
 		{
-			if (tcpClient != null) tcpClient.Client.Close();
+			if (tcpClient != null) tcpClient.Close();
 			if (dataConnection != null) dataConnection.Dispose();
 		}
 
@@ -661,8 +661,10 @@ namespace ftpserv
 						else if ( cmd == "RNFR" )
 						{
                                 string path = null;
+                                try {
                                 if (parameters.StartsWith("/")) path = getPhysicalDirectory(parameters);
                                 else path = getPhysicalDirectory(currentDirectory + parameters);
+                                } catch (Exception) { }
 							
 							if ( File.Exists(path) || Directory.Exists(path) )
 							{

@@ -235,7 +235,7 @@ namespace httpserv
                 }
 
                 // Retour de l'encodage de l'URL (avec des %xx au lieu de tous les caractères normaux)
-                Uri test = new Uri(requestedPath.Replace(".", ".0"));
+                Uri test = new Uri("file://" + requestedPath.Replace(".", ".0"));
                 requestedPath = test.LocalPath.Replace(".0", ".");
             }
             else

@@ -51,8 +51,7 @@ namespace httpserv
         {
             // Default port, kept if the settings file has no port element.
             this.port = 8081;
-            // CodeBase is a file URI, so the directory part still carries the URI scheme.
-            string s = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string s = Util.AppPath.getAppPath();
             XmlTextReader rdr = new XmlTextReader(s + "/res/config.xml");
             rdr.XmlResolver = null;
             while (rdr.Read())
@@ -113,7 +112,7 @@ namespace httpserv
 
         public event dlgLogChanged logChanged;
 
-        public void WriteToEventLog(int code, string message, bool important)
+        public void WriteToEventLog(int code, string message, bool important = false)
         {
         }
 

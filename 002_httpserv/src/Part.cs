@@ -147,8 +147,8 @@ namespace httpserv
 			onlyName = Path.GetFileName(onlyName);
 
 			string baseFullPath = Path.GetFullPath(filename);
-			if (!baseFullPath.EndsWith("\\"))
-				baseFullPath += "\\";
+			if (!baseFullPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				baseFullPath += Path.DirectorySeparatorChar;
 			if (onlyName == "" || !Path.GetFullPath(filename + onlyName).StartsWith(baseFullPath, StringComparison.OrdinalIgnoreCase)
 				|| Path.GetFullPath(filename + onlyName).Length <= baseFullPath.Length)
 				throw new IOException("Invalid file name : " + originalFileName);

@@ -5,6 +5,7 @@ using httpserv;
 using ftpserv;
 using Util;
 using SELVEREN.Common.Licensing;
+using DebugLogger = SELVEREN.Common.Logging.SimpleLogger;
 
 namespace MobileConnect.Core
 {

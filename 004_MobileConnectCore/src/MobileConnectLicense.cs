@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace MobileConnect.Core
 {
 	[XmlRoot(ElementName = "MobileConnectLicense", Namespace = "http://www.velvizasys.com/schema/RemoteAccess/license", IsNullable = false)]
-	public class MobileConnectLicense : License
+	public class MobileConnectLicense : SELVEREN.Common.Licensing.License
 	{
 		/// <summary>
 		/// Part numbers written by SetPartNumberToFreeVersion and SetPartNumberToDemoVersion;

@@ -126,7 +126,7 @@ namespace SELVEREN.Common.Logging
             AddEntry(message + (ex != null ? " -- Ex: " + ex.Message : ""));
         }
 
-        private void AddEntry(string entry)
+        public void AddEntry(string entry)
         {
             // The entry gets only a long time-of-day stamp, with no date.
             entry = string.Format("[{0}] {1}", DateTime.Now.ToLongTimeString(), entry);

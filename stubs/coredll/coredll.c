@@ -45,3 +45,16 @@ int32_t GetDeviceUniqueID(const unsigned char *salt, uint32_t saltSize, uint32_t
     }
     return S_OK;
 }
+
+/* Nothing idles here: resetting the idle timer just succeeds. */
+void SystemIdleTimerReset(void)
+{
+}
+
+/* Power policy notices (PPN_UNATTENDEDMODE and the like) are accepted. */
+int32_t PowerPolicyNotify(uint32_t message, uint32_t data)
+{
+    (void)message;
+    (void)data;
+    return 1;
+}

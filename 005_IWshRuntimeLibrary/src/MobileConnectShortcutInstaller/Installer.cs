@@ -102,7 +102,7 @@ namespace MobileConnectShortcutInstaller
             File.WriteAllText(iniPath, DesktopIniContent);
 
             // Create the WshShell Object
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
 
             // Create the Shortcut inside the specified network location
             string shortcutPath = Path.Combine(shortcutFolder.FullName, "target.lnk");

@@ -127,11 +127,11 @@ namespace RemoteAccess2
             windowInstance = this;
             this.loaded = true;
 
-            AppInstance.cleanupCab();
+            MobileConnect.Core.AppInstance.cleanupCab();
 
             if (File.Exists(AppPath.getAppPath() + "/res/users.xml"))
             {
-                this.isConfigured = AppInstance.isPasswordNotEmpty();
+                this.isConfigured = MobileConnect.Core.AppInstance.isPasswordNotEmpty();
             }
 
             isLowRes = this.CurrentAutoScaleDimensions.Width == 96 || this.CurrentAutoScaleDimensions.Width == 128;
@@ -159,13 +159,13 @@ namespace RemoteAccess2
 
             logWnd = new LogWindow();
 
-            AppInstance.refreshIP();
+            MobileConnect.Core.AppInstance.refreshIP();
             this.Refresh();
             Settings.loadSettings();
 
             if (StartMinimized && !Settings.autoStart)
             {
-                exit();
+                this.BeginInvoke((noParamDlg)exit);
             }
 
             connectionsCountState = new SystemState(SystemProperty.ConnectionsCount);
@@ -179,10 +179,10 @@ namespace RemoteAccess2
                 this.enableThread.Start();
             }
 
-            AppInstance.syncMonitor.SyncStart += new EventHandler(syncMonitor_SyncStart);
-            AppInstance.syncMonitor.SyncEnd += new EventHandler(syncMonitor_SyncEnd);
+            MobileConnect.Core.AppInstance.syncMonitor.SyncStart += new EventHandler(syncMonitor_SyncStart);
+            MobileConnect.Core.AppInstance.syncMonitor.SyncEnd += new EventHandler(syncMonitor_SyncEnd);
 
-            AppInstance.sleepMonitor.WokeUp += new EventHandler(sleepMonitor_WokeUp);
+            MobileConnect.Core.AppInstance.sleepMonitor.WokeUp += new EventHandler(sleepMonitor_WokeUp);
         }
 
         private void showEula()
@@ -194,6 +194,7 @@ namespace RemoteAccess2
                 if (r != DialogResult.Yes)
                 {
                     Settings.isEulaAccepted = false;
+                    exitCalled = true;
                     this.Close();
                     Application.Exit();
                 }
@@ -216,18 +217,18 @@ namespace RemoteAccess2
         private bool showActivation()
         {
             //Show the activation dialog if the license is NOT on file.
-            AppInstance.logger.AddEntry("License File [\\Windows\\.jsimcact.dat]" + ((File.Exists(@"\Windows\.jsimcact.dat")) ? " Exists" : " Missing"));
-            if (AppInstance.LicenseProvider == null)
+            MobileConnect.Core.AppInstance.logger.AddEntry("License File [\\Windows\\.jsimcact.dat]" + ((File.Exists(@"\Windows\.jsimcact.dat")) ? " Exists" : " Missing"));
+            if (MobileConnect.Core.AppInstance.LicenseProvider == null)
             {
-                AppInstance.logger.AddEntry("Error: License Provider has not been initialized.");
+                MobileConnect.Core.AppInstance.logger.AddEntry("Error: License Provider has not been initialized.");
                 MessageBox.Show("Activation Failed due to a problem with the software. Please contact Support.");
                 return false;
             }
 
-            var license = AppInstance.LicenseProvider.GetStoredLicense();
+            var license = MobileConnect.Core.AppInstance.LicenseProvider.GetStoredLicense();
             if (license != null)
             {
-                AppInstance.logger.AddEntry(string.Format("License Details:\r\n[RegNum#: {0}]\r\n[Unlock#: {1}]\r\n[ExpDate: {2}]\r\n[PartNum: {3}]\r\n",
+                MobileConnect.Core.AppInstance.logger.AddEntry(string.Format("License Details:\r\n[RegNum#: {0}]\r\n[Unlock#: {1}]\r\n[ExpDate: {2}]\r\n[PartNum: {3}]\r\n",
                     license.RegistrationNumber,
                     "****",
                     license.Expiration.HasValue ? license.Expiration.Value.ToString("yyyy-MM-dd") : "None",
@@ -235,50 +236,50 @@ namespace RemoteAccess2
                     ));
             }
 
-            if (license != null && AppInstance.LicenseProvider.IsLicenseExpired(license))
+            if (license != null && MobileConnect.Core.AppInstance.LicenseProvider.IsLicenseExpired(license))
             {
-                AppInstance.logger.AddEntry("License Expired on " + license.Expiration.Value.ToString("yyyy-MM-dd"));
+                MobileConnect.Core.AppInstance.logger.AddEntry("License Expired on " + license.Expiration.Value.ToString("yyyy-MM-dd"));
                 MessageBox.Show("License has expired. Contact Northwind Devices to renew the license.", "License Expired");
                 license = null;
             }
 
-            if (license != null && AppInstance.LicenseProvider.IsLicenseDemo(license))
+            if (license != null && MobileConnect.Core.AppInstance.LicenseProvider.IsLicenseDemo(license))
             {
                 //License Is valid and Demo license.
-                AppInstance.logger.AddEntry("License is a DEMO License.");
+                MobileConnect.Core.AppInstance.logger.AddEntry("License is a DEMO License.");
                 return true;
             }
-            else if (license != null && !AppInstance.LicenseProvider.IsLicenseValid(license))
+            else if (license != null && !MobileConnect.Core.AppInstance.LicenseProvider.IsLicenseValid(license))
             {
                 //License Is invalid.
-                AppInstance.logger.AddEntry("License is not valid.");
+                MobileConnect.Core.AppInstance.logger.AddEntry("License is not valid.");
                 license = null;
             }
 
             if (license == null)
             {
-                AppInstance.logger.AddEntry("[MainWindow] Attempting License Activation");
+                MobileConnect.Core.AppInstance.logger.AddEntry("[MainWindow] Attempting License Activation");
                 var licenseActivationDialog = new RemoteAccess2PPC.RegisterWindow();
                 var dRet = licenseActivationDialog.ShowDialog();
-                AppInstance.logger.AddEntry("[MainWindow] Dialog Result: " + dRet.ToString());
-                AppInstance.logger.AddEntry("[MainWindow] Activation Result: " + licenseActivationDialog.ActivationResult.ToString());
+                MobileConnect.Core.AppInstance.logger.AddEntry("[MainWindow] Dialog Result: " + dRet.ToString());
+                MobileConnect.Core.AppInstance.logger.AddEntry("[MainWindow] Activation Result: " + licenseActivationDialog.ActivationResult.ToString());
                 if (licenseActivationDialog.ActivationResult != SELVEREN.Common.Licensing.ActivationResult.Success)
                 {
-                    AppInstance.logger.AddEntry("License Activation Result: " + licenseActivationDialog.ActivationResult.ToString());
+                    MobileConnect.Core.AppInstance.logger.AddEntry("License Activation Result: " + licenseActivationDialog.ActivationResult.ToString());
                     MessageBox.Show("License activation failed. Please contact support for assistance.", "Activation Error");
                     return false;
                 }
                 else
                 {
                     //If the license activation is reported as a Success
-                    AppInstance.logger.AddEntry("[MainWindow] Activation SUCCESS");
+                    MobileConnect.Core.AppInstance.logger.AddEntry("[MainWindow] Activation SUCCESS");
                     MessageBox.Show("License Activation Complete", "Success");
                     return true;
                 }
             }
             else
             {
-                return AppInstance.LicenseProvider.IsLicenseValid(license);
+                return MobileConnect.Core.AppInstance.LicenseProvider.IsLicenseValid(license);
             }
         }
 
@@ -292,7 +293,7 @@ namespace RemoteAccess2
 
             ThreadStart t = null;
 
-            if (AppInstance.ftpServer != null && AppInstance.ftpServer.Running)
+            if (MobileConnect.Core.AppInstance.ftpServer != null && MobileConnect.Core.AppInstance.ftpServer.Running)
             {
                 try
                 {
@@ -344,9 +345,9 @@ namespace RemoteAccess2
 		{
 			suppressUiButtonUpdates = true;
 
-            for (int loop = 0; loop < 5 && !AppInstance.isConnected; loop++)
+            for (int loop = 0; loop < 5 && !MobileConnect.Core.AppInstance.isConnected; loop++)
             {
-                if (AppInstance.syncMonitor.IsActiveSyncAvailable)
+                if (MobileConnect.Core.AppInstance.syncMonitor.IsActiveSyncAvailable)
                 {
                     this.enable();
                     break;
@@ -362,7 +363,7 @@ namespace RemoteAccess2
 		{
 			try
 			{
-                AppInstance.refreshIP();
+                MobileConnect.Core.AppInstance.refreshIP();
 				this.Refresh();
 			}
 			catch (Exception ex) { ex.ToString(); }
@@ -370,9 +371,9 @@ namespace RemoteAccess2
 
 		private void PrepareUI()
 		{
-			string p = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string p = AppPath.getAppPath();
 			
-			IImagingFactory pFact = (IImagingFactory)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("327ABDA8-072B-11D3-9D7B-0000F81EF32E")));
+			IImagingFactory pFact = new ImagingFactory();
 			pFact.CreateImageFromFile(p + "\\ui.png", out imgGlowRect);
 			pFact.CreateImageFromFile(p + "\\bgapp.png", out imgbg);
 			if (imgicon == null)
@@ -404,8 +405,6 @@ namespace RemoteAccess2
             g.ReleaseHdc(hdc);
             g.Dispose();
 
-            Marshal.ReleaseComObject(imgbg);		
-			Marshal.ReleaseComObject(imgGlowRect);
 
 			int spaceX=350/skale;
 			int uiTop = this.Height - spaceX;
@@ -503,27 +502,27 @@ namespace RemoteAccess2
             {
                 if (suppressEnable)
                 {
-                    AppInstance.logger.AddEntry("Enable Suppressed.");
+                    MobileConnect.Core.AppInstance.logger.AddEntry("Enable Suppressed.");
                     return;
                 }
 
                 lock (this)
                 {
-                    if (AppInstance.isRunning)
+                    if (MobileConnect.Core.AppInstance.isRunning)
                     {
-                        AppInstance.logger.AddEntry("Already running. Enable Canceled.");
+                        MobileConnect.Core.AppInstance.logger.AddEntry("Already running. Enable Canceled.");
                         return;
                     }
 
 
-                    if (AppInstance.ftpServer != null)
+                    if (MobileConnect.Core.AppInstance.ftpServer != null)
                     {
-                        if (AppInstance.ftpServer.Running)
+                        if (MobileConnect.Core.AppInstance.ftpServer.Running)
                         {
-                            AppInstance.logger.AddEntry("Closing existing FTP connection");
-                            AppInstance.ftpServer.Stop();
-                            AppInstance.ftpServer.Dispose();
-                            AppInstance.ftpServer = null;
+                            MobileConnect.Core.AppInstance.logger.AddEntry("Closing existing FTP connection");
+                            MobileConnect.Core.AppInstance.ftpServer.Stop();
+                            MobileConnect.Core.AppInstance.ftpServer.Dispose();
+                            MobileConnect.Core.AppInstance.ftpServer = null;
                         }
                     }
 
@@ -532,38 +531,38 @@ namespace RemoteAccess2
                     //Show Activation Wizard
                     if (!this.showActivation())
                     {
-                        AppInstance.logger.AddEntry("Activation failed; Enable canceled.");
+                        MobileConnect.Core.AppInstance.logger.AddEntry("Activation failed; Enable canceled.");
                         return;
                     }
 
-                    AppInstance.httpServer = new HttpServer();
-                    AppInstance.ftpServer = new ftpserv.FtpServer(AppInstance.httpServer);
+                    MobileConnect.Core.AppInstance.httpServer = new HttpServer();
+                    MobileConnect.Core.AppInstance.ftpServer = new ftpserv.FtpServer(MobileConnect.Core.AppInstance.httpServer);
 
-                    AppInstance.port = AppInstance.httpServer.Port;
-                    AppInstance.httpServer.logChanged += server_logChanged;
-                    AppInstance.httpServer.IpAuth += server_IpAuth;
+                    MobileConnect.Core.AppInstance.port = MobileConnect.Core.AppInstance.httpServer.Port;
+                    MobileConnect.Core.AppInstance.httpServer.logChanged += server_logChanged;
+                    MobileConnect.Core.AppInstance.httpServer.IpAuth += server_IpAuth;
 
                     if (Settings.isEvalActivated())
                     {
                         if (Settings.enableHttpServer)
                         {
-                            AppInstance.logger.AddEntry("Starting HttpServer...");
-                            AppInstance.httpServer.Start();
+                            MobileConnect.Core.AppInstance.logger.AddEntry("Starting HttpServer...");
+                            MobileConnect.Core.AppInstance.httpServer.Start();
                         }
-                        AppInstance.logger.AddEntry("Starting FtpServer...");
-                        AppInstance.ftpServer.Start();
+                        MobileConnect.Core.AppInstance.logger.AddEntry("Starting FtpServer...");
+                        MobileConnect.Core.AppInstance.ftpServer.Start();
                     }
 
 
                     IsRunning = true;
 
-                    AppInstance.LastAccess = DateTime.Now;
+                    MobileConnect.Core.AppInstance.LastAccess = DateTime.Now;
 
                     this.mustPreventSleep = Settings.preventSleep;
 
                     if (this.mustPreventSleep)
                     {
-                        AppInstance.logger.AddEntry("Preventing sleep");
+                        MobileConnect.Core.AppInstance.logger.AddEntry("Preventing sleep");
                         this.SetPowerMgmt(true);
                         DevicePower.setUnattended(true);
                     }
@@ -571,7 +570,7 @@ namespace RemoteAccess2
             }
             catch (Exception ex)
             {
-                AppInstance.logger.AddEntry("Exception: " + ex.Message + "\r\n" + ex.StackTrace);
+                MobileConnect.Core.AppInstance.logger.AddEntry("Exception: " + ex.Message + "\r\n" + ex.StackTrace);
                 MessageBox.Show("Enable error: " + ex.Message + "\r\n" + ex.StackTrace);
             }
         }
@@ -584,7 +583,7 @@ namespace RemoteAccess2
                 {
                     if (IsRunning)
                     {
-                        if (AppInstance.LastAccess.AddMinutes(Settings.sleepTimeout) < DateTime.Now)
+                        if (MobileConnect.Core.AppInstance.LastAccess.AddMinutes(Settings.sleepTimeout) < DateTime.Now)
                         {
                             disable();
                         }
@@ -630,13 +629,14 @@ namespace RemoteAccess2
             {
                 try
                 {
-                    if (AppInstance.isRunning)
+                    if (MobileConnect.Core.AppInstance.isRunning)
                     {
-                        AppInstance.ftpServer.Stop();
-                        AppInstance.ftpServer.Dispose();
-                        AppInstance.ftpServer = null;
-                        AppInstance.httpServer.logChanged -= server_logChanged;
-                        AppInstance.httpServer = null;
+                        MobileConnect.Core.AppInstance.ftpServer.Stop();
+                        MobileConnect.Core.AppInstance.ftpServer.Dispose();
+                        MobileConnect.Core.AppInstance.ftpServer = null;
+                        if (MobileConnect.Core.AppInstance.httpServer.tLoop != null) MobileConnect.Core.AppInstance.httpServer.Stop();
+                        MobileConnect.Core.AppInstance.httpServer.logChanged -= server_logChanged;
+                        MobileConnect.Core.AppInstance.httpServer = null;
 
                         IsRunning = false;
 
@@ -658,7 +658,7 @@ namespace RemoteAccess2
         {
             lock (this)
             {
-                if (AppInstance.isRunning)
+                if (MobileConnect.Core.AppInstance.isRunning)
                 {
                     if (Settings.preventSleep != this.mustPreventSleep)
                     {
@@ -688,7 +688,7 @@ namespace RemoteAccess2
 
         private void addItemToLog(string s)
         {
-            AppInstance.LastAccess = DateTime.Now;
+            MobileConnect.Core.AppInstance.LastAccess = DateTime.Now;
 
             if (logWnd.lbLog.Items.Count > 100)
             {
@@ -716,10 +716,10 @@ namespace RemoteAccess2
 
         public bool IsRunning 
 		{ 
-			get { return AppInstance.isRunning; } 
+			get { return MobileConnect.Core.AppInstance.isRunning; } 
 			set 
 			{ 
-                AppInstance.isRunning = value;
+                MobileConnect.Core.AppInstance.isRunning = value;
 				InvalidateIsEnabled(); 
 			} 
 		}
@@ -742,11 +742,11 @@ namespace RemoteAccess2
 				btnEnable.Enabled = !IsRunning;
                 if (IsRunning)
                 {
-                    AppInstance.serviceStatus = Languages.getText("isenabled");
+                    MobileConnect.Core.AppInstance.serviceStatus = Languages.getText("isenabled");
                 }
                 else
                 {
-                    AppInstance.serviceStatus = Languages.getText("isdisabled");
+                    MobileConnect.Core.AppInstance.serviceStatus = Languages.getText("isdisabled");
                 }
 			}
 			this.Invoke((noParamDlg)delegate { this.Refresh(); });
@@ -754,7 +754,7 @@ namespace RemoteAccess2
 		
 		private void MainWindow_Paint(object sender, PaintEventArgs e)
 		{
-			using (Bitmap backBuffer = new Bitmap(this.ClientSize.Width, this.ClientSize.Height, PixelFormat.Format16bppRgb565))
+			using (Bitmap backBuffer = new Bitmap(this.ClientSize.Width, this.ClientSize.Height, PixelFormat.Format32bppRgb))
 			{
 				using (Graphics backGraphics = Graphics.FromImage(backBuffer))
 				{
@@ -797,8 +797,8 @@ namespace RemoteAccess2
                         fs2 = 6;
                     }
                     backGraphics.DrawString(
-                    AppInstance.isRunning ? "Enabled" : "Disabled", new Font(FontFamily.GenericSerif, fs2,FontStyle.Bold ), new SolidBrush(Color.White), new RectangleF((float)(55/skale), (float)(45/skale), (float)(400/skale), 30/skale));
-                    backGraphics.DrawString(AppInstance.isRunning ? IpUtils.USB_IP : "Disconnected", new Font(FontFamily.GenericSansSerif, fs,FontStyle.Bold ), new SolidBrush(Color.White), new RectangleF((float)(65 / skale), (float)(270 / skale), (float)(400 / skale), 70 / skale));
+                    MobileConnect.Core.AppInstance.isRunning ? "Enabled" : "Disabled", new Font(FontFamily.GenericSerif, fs2,FontStyle.Bold ), new SolidBrush(Color.White), new RectangleF((float)(55/skale), (float)(45/skale), (float)(400/skale), 30/skale));
+                    backGraphics.DrawString(MobileConnect.Core.AppInstance.isRunning ? IpUtils.USB_IP : "Disconnected", new Font(FontFamily.GenericSansSerif, fs,FontStyle.Bold ), new SolidBrush(Color.White), new RectangleF((float)(65 / skale), (float)(270 / skale), (float)(400 / skale), 70 / skale));
 
                     e.Graphics.DrawImage(backBuffer, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel);
 
@@ -927,7 +927,7 @@ namespace RemoteAccess2
                 this.showEula();
             }
 
-            if (!this.isConfigured)
+            if (!this.isConfigured && !exitCalled)
             {
                 this.isConfigured = true;
                 SettingsWindow.changePassword("admin");
@@ -1026,6 +1026,7 @@ namespace RemoteAccess2
 
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (exitCalled) return;
             this.Minimize();
             e.Cancel = true;
         }

@@ -42,7 +42,7 @@ namespace RemoteAccess2
 
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            AppInstance.logger.AddEntry("Unhandled exception: " + e.ExceptionObject.ToString());
+            MobileConnect.Core.AppInstance.logger.AddEntry("Unhandled exception: " + e.ExceptionObject.ToString());
         }
 
         private static bool ShouldStartMinimized(string[] args)

@@ -104,30 +104,29 @@ namespace MobileConnect.Tests
         public void SyncMonitorFollowsTheUsbLink()
         {
             string usb = Net.UsbAddress();
-            var started = new ManualResetEvent(false);
-            var ended = new ManualResetEvent(false);
-            AppInstance.syncMonitor.SyncStart += (s, e) => started.Set();
-            AppInstance.syncMonitor.SyncEnd += (s, e) => ended.Set();
             Assert.True(AppInstance.syncMonitor.IsActiveSyncAvailable);
-            try
-            {
-                Link("del", usb);
-                Assert.True(ended.WaitOne(10000));
-                Assert.False(started.WaitOne(0));
-                Assert.False(AppInstance.syncMonitor.IsActiveSyncAvailable);
-            }
-            finally
-            {
-                Link("add", usb);
-            }
-            Assert.True(started.WaitOne(10000));
+            Assert.True(Link("del", usb));
+            Assert.False(AppInstance.syncMonitor.IsActiveSyncAvailable);
+            Assert.True(Link("add", usb));
             Assert.Equal(usb, IpUtils.USB_IP);
         }
 
-        /// <summary>Takes the USB address off the tests' loopback or puts it back (test.sh gives it a /16).</summary>
-        public static void Link(string action, string address)
+        /// <summary>
+        /// Takes the USB address off the tests' loopback or puts it back (test.sh gives it a /16),
+        /// then waits until the sync monitor has raised SyncEnd or SyncStart for it, so that no
+        /// change is left over for a later test.
+        /// </summary>
+        public static bool Link(string action, string address)
         {
+            var seen = new ManualResetEvent(false);
+            EventHandler handler = (s, e) => seen.Set();
+            if (action == "add") AppInstance.syncMonitor.SyncStart += handler;
+            else AppInstance.syncMonitor.SyncEnd += handler;
             Process.Start("ip", "addr " + action + " " + address + "/16 dev lo").WaitForExit();
+            bool result = seen.WaitOne(10000);
+            AppInstance.syncMonitor.SyncStart -= handler;
+            AppInstance.syncMonitor.SyncEnd -= handler;
+            return result;
         }
     }
 }

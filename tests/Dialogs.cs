@@ -8,7 +8,8 @@ namespace MobileConnect.Tests
 {
     /// <summary>
     /// Answers the modal windows that the code under test opens: a WinForms timer made on the
-    /// test's thread ticks inside their modal loops and hands each shown form, once, to the answer.
+    /// test's thread ticks inside their modal loops and hands each form shown on that thread, once,
+    /// to the answer.
     /// </summary>
     class Dialogs : IDisposable
     {
@@ -23,10 +24,11 @@ namespace MobileConnect.Tests
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (!form.Visible || form.Modal == false || !answered.Add(form))
+                    if (form.InvokeRequired || !form.Visible || !form.Modal || !answered.Add(form))
                         continue;
                     Shown.Add(Message(form));
-                    answer(form);
+                    try { answer(form); }
+                    catch (Exception ex) { Shown.Add("unanswered: " + ex.Message); form.Close(); }
                 }
             };
             timer.Start();
@@ -56,9 +58,11 @@ namespace MobileConnect.Tests
             return All(form).OfType<T>().First(c => text == null || c.Text == text);
         }
 
+        /// <summary>Clicks a button once the answer has returned, so a dialog it opens is answered too.</summary>
         public static void Press(Form form, string button)
         {
-            Find<Button>(form, button).PerformClick();
+            Button target = Find<Button>(form, button);
+            form.BeginInvoke((Action)target.PerformClick);
         }
 
         public void Dispose()

@@ -6,9 +6,11 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
+#include <sys/utsname.h>
 
 #define S_OK 0
 #define E_INVALIDARG ((int32_t)0x80070057)
+#define SPI_GETOEMINFO 258
 
 static uint64_t fnv1a(uint64_t h, const unsigned char *p, size_t n)
 {
@@ -56,5 +58,34 @@ int32_t PowerPolicyNotify(uint32_t message, uint32_t data)
 {
     (void)message;
     (void)data;
+    return 1;
+}
+
+/* There is no shell to minimize into: showing or hiding a window just succeeds. */
+int32_t ShowWindow(void *hWnd, int32_t nCmdShow)
+{
+    (void)hWnd;
+    (void)nCmdShow;
+    return 1;
+}
+
+/* SPI_GETOEMINFO: this machine's own identity, uname's system and machine names, in UTF-16
+   into a buffer of uiParam bytes. Other actions are not supported. */
+int32_t SystemParametersInfo(uint32_t uiAction, uint32_t uiParam, void *pvParam, uint32_t fWinIni)
+{
+    struct utsname name;
+    char info[2 * sizeof name.sysname];
+    uint16_t *out = pvParam;
+    size_t i, n;
+
+    (void)fWinIni;
+    if (uiAction != SPI_GETOEMINFO || out == NULL || uname(&name) != 0)
+        return 0;
+    snprintf(info, sizeof info, "%s %s", name.sysname, name.machine);
+    n = strlen(info);
+    if ((n + 1) * 2 > uiParam)
+        return 0;
+    for (i = 0; i <= n; i++)
+        out[i] = (unsigned char)info[i];
     return 1;
 }

@@ -1,0 +1,30 @@
+using System.Windows.Forms;
+using httpserv;
+
+namespace RemoteAccess2
+{
+	/// <summary>
+	/// Shows the help text of the language file.
+	/// </summary>
+	public class HelpWindow : Form
+	{
+		public HelpWindow()
+		{
+			this.Text = Languages.getText("help");
+			TextBox text = new TextBox();
+			text.Multiline = true;
+			text.ReadOnly = true;
+			text.TabStop = false;
+			text.ScrollBars = ScrollBars.Vertical;
+			text.Dock = DockStyle.Fill;
+			text.Text = Languages.getText("helptext");
+			Button ok = new Button();
+			ok.Text = "OK";
+			ok.Dock = DockStyle.Bottom;
+			ok.DialogResult = DialogResult.OK;
+			this.Controls.Add(text);
+			this.Controls.Add(ok);
+			this.AcceptButton = ok;
+		}
+	}
+}

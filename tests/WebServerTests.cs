@@ -16,7 +16,6 @@ namespace MobileConnect.Tests
     public class UploadService : Service
     {
         public static string Folder;
-        public static Dictionary<string, string> Fields = new Dictionary<string, string>();
 
         public override bool Exec()
         {

@@ -13,13 +13,7 @@ namespace RemoteAccess2PPC
 		{
 			this.Text = "License Agreement";
 			this.ClientSize = new System.Drawing.Size(300, 300);
-			TextBox text = new TextBox();
-			text.Multiline = true;
-			text.ReadOnly = true;
-			text.TabStop = false;
-			text.ScrollBars = ScrollBars.Vertical;
-			text.Dock = DockStyle.Fill;
-			text.Text = File.ReadAllText(AppPath.getAppPath() + "/res/eula.txt");
+			TextBox text = RemoteAccess2.HelpWindow.ReadOnlyText(File.ReadAllText(AppPath.getAppPath() + "/res/eula.txt"));
 			FlowLayoutPanel buttons = new FlowLayoutPanel();
 			buttons.Dock = DockStyle.Bottom;
 			buttons.Height = 32;

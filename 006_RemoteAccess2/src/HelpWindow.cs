@@ -11,13 +11,7 @@ namespace RemoteAccess2
 		public HelpWindow()
 		{
 			this.Text = Languages.getText("help");
-			TextBox text = new TextBox();
-			text.Multiline = true;
-			text.ReadOnly = true;
-			text.TabStop = false;
-			text.ScrollBars = ScrollBars.Vertical;
-			text.Dock = DockStyle.Fill;
-			text.Text = Languages.getText("helptext");
+			TextBox text = ReadOnlyText(Languages.getText("helptext"));
 			Button ok = new Button();
 			ok.Text = "OK";
 			ok.Dock = DockStyle.Bottom;
@@ -25,6 +19,21 @@ namespace RemoteAccess2
 			this.Controls.Add(text);
 			this.Controls.Add(ok);
 			this.AcceptButton = ok;
+		}
+
+		/// <summary>
+		/// A read-only text that fills its window.
+		/// </summary>
+		internal static TextBox ReadOnlyText(string content)
+		{
+			TextBox text = new TextBox();
+			text.Multiline = true;
+			text.ReadOnly = true;
+			text.TabStop = false;
+			text.ScrollBars = ScrollBars.Vertical;
+			text.Dock = DockStyle.Fill;
+			text.Text = content;
+			return text;
 		}
 	}
 }

@@ -27,9 +27,9 @@ namespace RemoteAccess2PPC
 			FlowLayoutPanel panel = new FlowLayoutPanel();
 			panel.Dock = DockStyle.Fill;
 			panel.FlowDirection = FlowDirection.TopDown;
-			panel.Controls.Add(Line("Registration number:"));
-			panel.Controls.Add(Line(AppInstance.RegistrationProvider.GetRegNumberFormatted()));
-			panel.Controls.Add(Line("Unlock code:"));
+			panel.Controls.Add(RemoteAccess2.SettingsWindow.Line("Registration number:"));
+			panel.Controls.Add(RemoteAccess2.SettingsWindow.Line(AppInstance.RegistrationProvider.GetRegNumberFormatted()));
+			panel.Controls.Add(RemoteAccess2.SettingsWindow.Line("Unlock code:"));
 			code = new TextBox();
 			code.Width = 240;
 			panel.Controls.Add(code);
@@ -41,14 +41,6 @@ namespace RemoteAccess2PPC
 			cancel.DialogResult = DialogResult.Cancel;
 			panel.Controls.Add(cancel);
 			this.Controls.Add(panel);
-		}
-
-		private static Label Line(string text)
-		{
-			Label label = new Label();
-			label.Text = text;
-			label.AutoSize = true;
-			return label;
 		}
 
 		private static Button Action(string text, EventHandler click)

@@ -42,7 +42,7 @@ namespace RemoteAccess2
 			this.AcceptButton = save;
 		}
 
-		private static Label Line(string text)
+		internal static Label Line(string text)
 		{
 			Label label = new Label();
 			label.Text = text;

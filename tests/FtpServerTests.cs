@@ -59,6 +59,10 @@ namespace MobileConnect.Tests
                 Assert.Equal("257 \"" + dir + "/sub\" created", client.Cmd("MKD sub"));
                 Assert.StartsWith("350", client.Cmd("RNFR a.txt"));
                 Assert.StartsWith("250", client.Cmd("RNTO sub/b.txt"));
+                Assert.StartsWith("350", client.Cmd("RNFR " + dir + "/sub/b.txt"));
+                Assert.StartsWith("250", client.Cmd("RNTO c.txt"));
+                Assert.StartsWith("350", client.Cmd("RNFR c.txt"));
+                Assert.StartsWith("250", client.Cmd("RNTO " + dir + "/sub/b.txt"));
                 Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "sub", "b.txt")));
                 Assert.Contains(" <DIR> sub\r\n", client.Retrieve("NLST", out reply));
                 Assert.StartsWith("250", client.Cmd("DELE sub/b.txt"));

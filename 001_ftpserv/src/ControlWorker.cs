@@ -682,7 +682,7 @@ namespace ftpserv
 							{
 								try {                                    
                                 string path = null;
-                                if (parameters.StartsWith("/")) path = getPhysicalDirectory(lastParameters);
+                                if (lastParameters.StartsWith("/")) path = getPhysicalDirectory(lastParameters);
                                 else path = getPhysicalDirectory(currentDirectory + lastParameters);
 
                                 FileInfo fi = new FileInfo(path);

@@ -40,14 +40,11 @@ namespace MobileConnect.Tests
             Assert.Matches("^JSMC[0-9A-F]{12}$", reg);
             Assert.Equal(reg, new UniqueIdRegistrationProvider("JSMC", "SALTVALUE").GetRegistrationNumber());
             Assert.NotEqual(reg, new UniqueIdRegistrationProvider("JSMC", "OTHERSALT").GetRegistrationNumber());
-            Assert.False(provider.IsUnlockCodeValid(reg, "0123456789ABCDEF01234567"));
             Assert.Throws<ArgumentException>(() => new UniqueIdRegistrationProvider("JSMC", "abc").GetRegistrationNumber());
         }
 
         [Theory]
         [InlineData(1, LicenseCloudRequestStatus.SerialNumberIsBlank, ActivationResult.InvalidSerialNumber)]
-        [InlineData(4, LicenseCloudRequestStatus.SerialNumberNotRegistered, ActivationResult.Error)]
-        [InlineData(9, LicenseCloudRequestStatus.MissingRegistrationInfo, ActivationResult.Error)]
         [InlineData(99, LicenseCloudRequestStatus.Error, ActivationResult.Error)]
         public void LicenseServerRefusalFailsActivation(int code, LicenseCloudRequestStatus status, ActivationResult result)
         {

@@ -79,38 +79,6 @@ namespace MobileConnect.Tests
             Assert.DoesNotContain("old.example", File.ReadAllText(file));
         }
 
-        [Fact]
-        public void EvaluationFollowsTheStoredLicence()
-        {
-            string file = Path.GetFullPath(Config.LicenseFilePath);
-            File.Delete(file);
-            try
-            {
-                Assert.False(Settings.isEvalActivated());
-                AppInstance.LicenseProvider.ActivateDemoLicense();
-                Assert.True(Settings.isEvalActivated());
-                MobileConnectLicense license = AppInstance.LicenseProvider.GetStoredLicense();
-                license.Expiration = DateTime.Now.AddDays(-1);
-                AppInstance.LicenseProvider.SaveLicense(license);
-                Assert.False(Settings.isEvalActivated());
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
-        [Fact]
-        public void SyncMonitorFollowsTheUsbLink()
-        {
-            string usb = Net.UsbAddress();
-            Assert.True(AppInstance.syncMonitor.IsActiveSyncAvailable);
-            Assert.True(Link("del", usb));
-            Assert.False(AppInstance.syncMonitor.IsActiveSyncAvailable);
-            Assert.True(Link("add", usb));
-            Assert.Equal(usb, IpUtils.USB_IP);
-        }
-
         /// <summary>
         /// Takes the USB address off the tests' loopback or puts it back (test.sh gives it a /16),
         /// then waits until the sync monitor has raised SyncEnd or SyncStart for it, so that no

@@ -141,8 +141,9 @@ namespace MobileConnect.Tests
                 Assert.StartsWith("550", client.Cmd("MKD ../escape"));
                 Assert.StartsWith("550", client.Cmd("CWD ../.."));
                 Assert.StartsWith("550", client.Cmd("CWD missing"));
-                Assert.Equal("200 CDUP command successful : /tmp/", client.Cmd("CDUP"));
-                Assert.Equal("257 \"/tmp\" is current directory.", client.Cmd("PWD"));
+                string parent = Path.GetDirectoryName(dir);
+                Assert.Equal("200 CDUP command successful : " + parent + "/", client.Cmd("CDUP"));
+                Assert.Equal("257 \"" + parent + "\" is current directory.", client.Cmd("PWD"));
             }
         }
 

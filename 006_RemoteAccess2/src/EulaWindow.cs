@@ -23,7 +23,7 @@ namespace RemoteAccess2PPC
 			this.Controls.Add(buttons);
 		}
 
-		private static Button Answer(string text, DialogResult result)
+		internal static Button Answer(string text, DialogResult result)
 		{
 			Button button = new Button();
 			button.Text = text;

@@ -12,10 +12,8 @@ namespace RemoteAccess2
 		{
 			this.Text = Languages.getText("help");
 			TextBox text = ReadOnlyText(Languages.getText("helptext"));
-			Button ok = new Button();
-			ok.Text = "OK";
+			Button ok = RemoteAccess2PPC.EulaWindow.Answer("OK", DialogResult.OK);
 			ok.Dock = DockStyle.Bottom;
-			ok.DialogResult = DialogResult.OK;
 			this.Controls.Add(text);
 			this.Controls.Add(ok);
 			this.AcceptButton = ok;

@@ -37,9 +37,7 @@ namespace RemoteAccess2PPC
 			Button demo = Action("Demo", new EventHandler(demo_Click));
 			demo.Enabled = AppInstance.LicenseProvider.GetStoredLicense() == null;
 			panel.Controls.Add(demo);
-			Button cancel = Action("Cancel", null);
-			cancel.DialogResult = DialogResult.Cancel;
-			panel.Controls.Add(cancel);
+			panel.Controls.Add(EulaWindow.Answer("Cancel", DialogResult.Cancel));
 			this.Controls.Add(panel);
 		}
 
@@ -47,8 +45,7 @@ namespace RemoteAccess2PPC
 		{
 			Button button = new Button();
 			button.Text = text;
-			if (click != null)
-				button.Click += click;
+			button.Click += click;
 			return button;
 		}
 

@@ -91,9 +91,7 @@ namespace RemoteAccess2
 			password.PasswordChar = '*';
 			password.Width = 220;
 			panel.Controls.Add(password);
-			Button ok = new Button();
-			ok.Text = "OK";
-			ok.DialogResult = DialogResult.OK;
+			Button ok = RemoteAccess2PPC.EulaWindow.Answer("OK", DialogResult.OK);
 			panel.Controls.Add(ok);
 			dialog.Controls.Add(panel);
 			dialog.AcceptButton = ok;

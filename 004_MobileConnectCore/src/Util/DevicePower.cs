@@ -9,16 +9,11 @@ namespace Util
 	{
 		private const int PPN_UNATTENDEDMODE = 3;
 
-		[DllImport("coredll.dll", EntryPoint = "SystemIdleTimerReset")]
-		private static extern void SystemIdleTimerResetNative();
+		[DllImport("coredll.dll")]
+		public static extern void SystemIdleTimerReset();
 
 		[DllImport("coredll.dll")]
 		private static extern bool PowerPolicyNotify(int dwMessage, int dwData);
-
-		public static void SystemIdleTimerReset()
-		{
-			SystemIdleTimerResetNative();
-		}
 
 		/// <summary>
 		/// In unattended mode the device keeps running while its screen is off.

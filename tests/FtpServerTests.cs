@@ -112,7 +112,10 @@ namespace MobileConnect.Tests
             }
             ftp.AllowAnonymousAccess = false;
             using (var client = new FtpClient(usb))
+            {
                 Assert.StartsWith("331", client.Cmd("USER anonymous"));
+                Assert.StartsWith("530", client.Cmd("PASS "));
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -7,6 +8,7 @@ using System.Threading;
 using httpserv;
 using httpserv.Responses;
 using httpserv.Services;
+using httpserv.Utils;
 using Util;
 using Xunit;
 
@@ -69,6 +71,14 @@ namespace MobileConnect.Tests
 
                 Assert.Equal("HTTP/1.1 403 FORBIDDEN", Status(Net.Post(server.Port, "/authent", "user=admin&pwd=wrong")));
                 lock (log) Assert.Contains("200\tGET\t/\t\t127.0.0.1", log);
+
+                Assert.Contains("\r\nLocation: /\r\n", Net.Post(server.Port, "/authent?returnurl=http://other.example/", "user=admin&pwd="));
+                Assert.Contains("\r\nLocation: /\r\n", Net.Post(server.Port, "/authent?returnurl=//other.example/", "user=admin&pwd="));
+                Assert.Contains("\r\nLocation: /\r\n", Net.Http(server.Port, "POST /authent HTTP/1.1\r\nContent-Type: application/x-www-form-urlencoded; charset=UTF-8\r\nContent-Length: 15\r\n\r\nuser=admin&pwd="));
+                Assert.Contains(Languages.getText("premiumexperiencehelp"), Net.Post(server.Port, "/authent", "help=1"));
+                File.WriteAllText(Public + "two.inc", "<%=USERNAME%>, <%=PASSWORD%>");
+                try { Assert.Equal("User name, Password", HtmlPage.loadContentStatic("two")); }
+                finally { File.Delete(Public + "two.inc"); }
             }
             finally
             {
@@ -87,6 +97,11 @@ namespace MobileConnect.Tests
                 string modified = Regex.Match(css, "Last-Modified: (.*)\r\n").Groups[1].Value;
                 Assert.Equal("HTTP/1.1 304 NOT MODIFIED", Status(Net.Get(server.Port, "/style.css", "If-Modified-Since: " + modified + "\r\n")));
                 Assert.Equal("HTTP/1.1 200 OK", Status(Net.Get(server.Port, "/style.css", "If-Modified-Since: Sat, 01 Jan 2000 00:00:00 GMT\r\n")));
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+                try { Assert.Equal("Tue, 05 Mar 2024 14:03:09 GMT", TimeStamp.Get(new DateTime(2024, 3, 5, 14, 3, 9))); }
+                finally { Thread.CurrentThread.CurrentCulture = culture; }
+                Assert.Equal("HTTP/1.1 200 OK", Status(Net.Get(server.Port, "/style.css?v=1&v=2", "Cookie: t=a==; t=b\r\n")));
 
                 Assert.Equal("HTTP/1.1 404 NOT FOUND", Status(Net.Get(server.Port, "/missing.html")));
                 Assert.Equal("HTTP/1.1 404 NOT FOUND", Status(Net.Get(server.Port, "/../config.xml")));
@@ -114,7 +129,15 @@ namespace MobileConnect.Tests
             {
                 string two = Net.Http(server.Port, "GET /style.css HTTP/1.1\r\nConnection: Keep-Alive\r\n\r\nGET /style2.css HTTP/1.1\r\n\r\n");
                 Assert.Equal(2, Regex.Matches(two, "HTTP/1.1 200 OK").Count);
-                Assert.Single(Regex.Matches(Net.Http(server.Port, "GET /style.css HTTP/1.1\r\nConnection: keep-alive\r\n\r\nGET /style2.css HTTP/1.1\r\n\r\n"), "HTTP/1.1 200 OK"));
+                Assert.Equal(2, Regex.Matches(Net.Http(server.Port, "GET /style.css HTTP/1.1\r\nConnection: keep-alive\r\n\r\nGET /style2.css HTTP/1.1\r\n\r\n"), "HTTP/1.1 200 OK").Count);
+
+                // A client that stops sending within the header is dropped once a tick passes without a byte.
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", server.Port))
+                {
+                    client.ReceiveTimeout = 20000;
+                    client.GetStream().WriteByte((byte)'G');
+                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                }
             }
             finally
             {
@@ -166,6 +189,12 @@ namespace MobileConnect.Tests
             Assert.Null(sessions.getSessionFromSID(session.sid, "10.0.0.2"));
             session.dtLastActivity = DateTime.Now;
             Assert.Null(sessions.getSessionFromSID(session.sid, "10.0.0.2"));
+
+            string users = AppPath.getAppPath() + "/res/users.xml";
+            string original = File.ReadAllText(users);
+            File.WriteAllText(users, original.Replace("<authorizations isAdmin=\"true\" />", "<authorizations isAdmin=\"true\"><authorization name=\"a\" /><authorization name=\"b\" /></authorizations>"));
+            try { Assert.True(new HttpServer().users.getUserByName("admin").hasAuthorization("b")); }
+            finally { File.WriteAllText(users, original); }
         }
 
         [Fact]
@@ -189,6 +218,17 @@ namespace MobileConnect.Tests
                 Assert.Equal("line 1\r\nline 2", File.ReadAllText(Path.Combine(UploadService.Folder, "a b.txt")));
                 Assert.Single(Directory.GetFiles(UploadService.Folder));
                 Assert.Equal("HTTP/1.1 200 OK", Status(Net.Get(server.Port, "/style.css")));
+
+                body = "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=c.txt\r\n\r\nc\r\n"
+                    + "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"d.txt\"\r\n\r\nd\r\n"
+                    + "--XyZ--\r\nepilogue\r\n";
+                Assert.Contains("\r\nLocation: /done\r\n", Net.Http(server.Port, "POST /upload/ HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=XyZ\r\nContent-Length: " + body.Length + "\r\n\r\n" + body));
+                Assert.Equal(new[] { "a b.txt", "c.txt", "d.txt" }, Directory.GetFiles(UploadService.Folder).Select(Path.GetFileName).OrderBy(n => n));
+
+                // A body that ends inside a boundary ends the request instead of keeping its worker busy.
+                body = "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"e.txt\"\r\n\r\ne\r\n--Xy";
+                Net.Http(server.Port, "POST /upload/ HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=XyZ\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+                Assert.True(SpinWait.SpinUntil(() => { lock (server.threads) return server.threads.Count == 0; }, 5000));
             }
             finally
             {

@@ -35,10 +35,9 @@ namespace httpserv
         public Dictionary<string, string> replacementsLocal = new Dictionary<string, string>();
 
         /// <summary>
-        /// Matches &lt;%=name%&gt;. ".+" is greedy, so two markers on one line are taken as a
-        /// single name.
+        /// Matches &lt;%=name%&gt;. ".+?" is lazy, so two markers on one line are two names.
         /// </summary>
-        static Regex regex = new Regex(@"<%=(?<name>.+)%>", RegexOptions.Compiled);
+        static Regex regex = new Regex(@"<%=(?<name>.+?)%>", RegexOptions.Compiled);
 
         static HtmlPage()
         {

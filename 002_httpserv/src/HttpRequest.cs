@@ -286,8 +286,8 @@ namespace httpserv
                 }
             }
 
-            // Exact, case-sensitive match: "keep-alive" does not turn on keep-alive.
-            if (sConnection == "Keep-Alive")
+            // Header values are matched without regard to case: "keep-alive" turns it on too.
+            if (sConnection != null && sConnection.ToLower() == "keep-alive")
                 keepAlive = true;
 
             if (cookieLine != null)
@@ -295,11 +295,13 @@ namespace httpserv
                 String[] cookiesList = cookieLine.Split(new char[] { ';' });
                 foreach (string param in cookiesList)
                 {
-                    string[] couple = param.Trim().Split(new char[1] { '=' });
+                    // Split at the first '=' only, as a value may hold more; a repeated name keeps
+                    // its last value.
+                    string[] couple = param.Trim().Split(new char[1] { '=' }, 2);
                     if (couple.Length == 1)
-                        cookies.Add(UrlDecode(couple[0]), null);
+                        cookies[UrlDecode(couple[0])] = null;
                     else
-                        cookies.Add(UrlDecode(couple[0]), UrlDecode(couple[1]));
+                        cookies[UrlDecode(couple[0])] = UrlDecode(couple[1]);
                 }
             }
 
@@ -321,7 +323,8 @@ namespace httpserv
                 }
 
                 // Recuperation des donnees POST
-                if (nContentLength != 0 && ContentType == "application/x-www-form-urlencoded")
+                // The media type alone is compared, so a charset parameter after it is allowed.
+                if (nContentLength != 0 && ContentType != null && ContentType.Split(';')[0].Trim().ToLower() == "application/x-www-form-urlencoded")
                 {
                     if (nContentLength < 0)
                         throw new Exception("Invalid Content-Length : " + nContentLength);
@@ -354,12 +357,12 @@ namespace httpserv
             {
                 string[] couple = param.Split(new char[1] { '=' });
 
-                // "a" gives a null value and "a=b" a pair. "a=b=c" throws, and so does a duplicate
-                // key through Add.
+                // "a" gives a null value and "a=b" a pair. "a=b=c" throws; a repeated key keeps
+                // its last value.
                 if (couple.Length == 1 && couple.Length != 2)
-                    parameters.Add(UrlDecode(couple[0]), null);
+                    parameters[UrlDecode(couple[0])] = null;
                 else if (couple.Length == 2)
-                    parameters.Add(UrlDecode(couple[0]), UrlDecode(couple[1]));
+                    parameters[UrlDecode(couple[0])] = UrlDecode(couple[1]);
                 else
                     throw new Exception("Invalid query string");
             }

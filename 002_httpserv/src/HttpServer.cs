@@ -52,7 +52,8 @@ namespace httpserv
             // Default port, kept if the settings file has no port element.
             this.port = 8081;
             string s = Util.AppPath.getAppPath();
-            XmlTextReader rdr = new XmlTextReader(s + "/res/config.xml");
+            // Disposed when ReadSettings is left, by an exception as well.
+            using XmlTextReader rdr = new XmlTextReader(s + "/res/config.xml");
             rdr.XmlResolver = null;
             while (rdr.Read())
             {
@@ -139,20 +140,22 @@ namespace httpserv
 
             WriteToEventLog(2, "Stopping server", true);
 
-            lock (threads)
+            while (true)
             {
-                while (threads.Count > 0)
+                // Only the list is locked: a worker ending while it is aborted takes the same lock.
+                lock (threads)
                 {
-                    try
-                    {
-                        t = threads[0];
-                        // Aborting can throw, for example on a thread that was never started. The
-                        // removal sits in the same try block, so it is skipped when Abort throws.
-                        t.Abort();
-                        threads.Remove(t);
-                    }
-                    catch (Exception) { }
+                    if (threads.Count == 0) break;
+                    t = threads[0];
+                    threads.Remove(t);
                 }
+                try
+                {
+                    // Aborting can throw, for example on a thread that was never started; the
+                    // thread is already off the list, so it is not tried again.
+                    t.Abort();
+                }
+                catch (Exception) { }
             }
         }
 
@@ -185,9 +188,12 @@ namespace httpserv
 
                     HttpServerWorker sw = new HttpServerWorker(this, clnSocket);
                     Thread tSub = new Thread(new ThreadStart(sw.run));
-                    // The list is locked in Stop but not here, so adding a worker can run at the
-                    // same time as Stop clears the list.
-                    threads.Add(tSub);
+                    // Locked as in Stop; a worker accepted while Stop ran is not started.
+                    lock (threads)
+                    {
+                        if (!bRunning) { clnSocket.Close(); break; }
+                        threads.Add(tSub);
+                    }
                     sw.t = tSub;
 
                     tSub.IsBackground = true;
@@ -219,18 +225,19 @@ namespace httpserv
 
         public bool isAuthorizedIp(string ip)
         {
-            // The unlocked check lets already approved addresses return without taking the lock;
-            // the second check inside the lock stops two threads for the same address from both
+            // The list is locked only while it is read or written, so already approved addresses
+            // never wait for a pending question; the questions are asked one at a time under the
+            // server's lock, and the second check stops two threads for the same address from both
             // asking subscribers and adding it twice.
-            if (this.authorizedIPs.Contains(ip)) return true;
-            lock (this.authorizedIPs)
+            lock (this.authorizedIPs) if (this.authorizedIPs.Contains(ip)) return true;
+            lock (this)
             {
-                if (this.authorizedIPs.Contains(ip)) return true;
+                lock (this.authorizedIPs) if (this.authorizedIPs.Contains(ip)) return true;
                 // Throws if no IpAuth handler is attached. With several handlers, only the last
                 // handler's return value decides.
                 if (d(ip))
                 {
-                    this.authorizedIPs.Add(ip);
+                    lock (this.authorizedIPs) this.authorizedIPs.Add(ip);
                     return true;
                 }
             }

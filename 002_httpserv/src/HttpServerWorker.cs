@@ -46,8 +46,8 @@ namespace httpserv
             }
         }
         /// <summary>
-        /// One-shot watchdog. If no byte arrived since the timer was armed, it aborts the worker
-        /// thread and closes the socket.
+        /// Watchdog, fired every RECEIVE_TIMEOUT. If no byte arrived since the last tick, it aborts
+        /// the worker thread and closes the socket.
         /// </summary>
         public void TimerTimeOut(object o)
         {
@@ -63,8 +63,7 @@ namespace httpserv
             }
             else
             {
-                // This branch is only reached if the timer fires again, and the -1 period means it
-                // fires once.
+                // Bytes arrived since the last tick: the next tick checks again.
                 pto.reportedAsActive = false;
                 return;
             }
@@ -100,9 +99,10 @@ namespace httpserv
                         int lb = 0;
 
                         PendingTimeOut pto = new PendingTimeOut(Thread.CurrentThread);
-                        // Fires once, 5000 ms after the header read starts. It is re-armed for
-                        // each request on a kept-alive connection.
-                        Timer tim = new Timer(TimerTimeOut, pto, RECEIVE_TIMEOUT, -1);
+                        // Fires every 5000 ms while the header is read, so a client that stops
+                        // sending is dropped. It is re-armed for each request on a kept-alive
+                        // connection.
+                        Timer tim = new Timer(TimerTimeOut, pto, RECEIVE_TIMEOUT, RECEIVE_TIMEOUT);
 
                         // Reads until the sequence \r\n\r\n, that is four bytes in strict
                         // alternation. Any other byte resets the counter to 0.
@@ -182,13 +182,13 @@ namespace httpserv
             catch (ThreadAbortException e)
             {
                 e.ToString();
-                ServerInstance.threads.Remove(t);
+                lock (ServerInstance.threads) ServerInstance.threads.Remove(t);
             }
             finally
             {
                 closeConnection();
                 ServerInstance.WriteToEventLog(-1, "Connection closed (CLOSE)");
-                ServerInstance.threads.Remove(t);
+                lock (ServerInstance.threads) ServerInstance.threads.Remove(t);
             }
         }
 

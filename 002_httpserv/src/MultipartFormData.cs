@@ -19,7 +19,7 @@ namespace httpserv
 		/// <summary>
 		/// contains all parts received
 		/// </summary>
-		private Dictionary<string, Part> parts = new Dictionary<string, Part>();
+		private List<Part> parts = new List<Part>();
 
 		/// <summary>
 		/// internal buffer that is used when one byte needs to be read for example
@@ -49,7 +49,11 @@ namespace httpserv
 			byte service = 0;
 			if (msPosWriten == -1)
 			{
-				service = (byte)ns.ReadByte();
+				int b = ns.ReadByte();
+				// A closed stream gives -1, which is no byte of the body.
+				if (b == -1)
+					throw new Exception("End of stream reached");
+				service = (byte)b;
 			}
 			else
 			{
@@ -158,7 +162,7 @@ namespace httpserv
 						}
 
 						if (end)
-							return true;
+							break;
 
 						byte[] buffer = ms.GetBuffer();
 						string line = Encoding.UTF8.GetString(buffer, 0, (int)ms.Length - 2);
@@ -205,7 +209,8 @@ namespace httpserv
 												isInStr = !isInStr;
 											if ((!isInStr && str[i] == ';') || i == str.Length - 1)
 											{
-												parts[nb] = str.Substring(start, i - start);
+												// The last character ends the last parameter and belongs to it.
+												parts[nb] = str.Substring(start, i - start + ((!isInStr && str[i] == ';') ? 0 : 1));
 												nb++;
 												start = i + 1;
 											}
@@ -273,6 +278,9 @@ namespace httpserv
 								}
 
 								var wasWrittenUntilNow = p - matching; // we don't write the potential boundary in case it is the separator
+								// At the end of the body a partial boundary is data, as no more bytes can complete it.
+								if (index >= len && matching < boundaryBytes.Length)
+									wasWrittenUntilNow = p;
 
 								part.addData(buffer2, 0, wasWrittenUntilNow);
 
@@ -283,7 +291,7 @@ namespace httpserv
 							}
 							part.close();
 
-							parts.Add(part.name, part);
+							parts.Add(part);
 						}
 					}
 					ms.Close();
@@ -297,7 +305,7 @@ namespace httpserv
 
 			if (!end)
 				throw new Exception("Malformed multipart request");
-			foreach (Part p in parts.Values)
+			foreach (Part p in parts)
 			{
 				if (p.IsFile)
 				{

@@ -24,7 +24,8 @@ namespace httpserv
 			serverInstance = parent;
 			try
 			{
-				XmlTextReader reader = new XmlTextReader(AppPath.getAppPath() + "/res/users.xml");
+				// Disposed when the try block is left, by an exception as well.
+				using XmlTextReader reader = new XmlTextReader(AppPath.getAppPath() + "/res/users.xml");
 				reader.XmlResolver = null;
 				while (reader.Read())
 				{
@@ -69,7 +70,9 @@ namespace httpserv
 												// rewind in order to continue on the same depth as user
 												reader.MoveToElement();
 											}
-											while (reader.ReadToDescendant("authorization"))
+											// The first authorization is a child, the next ones are its siblings.
+											bool found = reader.ReadToDescendant("authorization");
+											while (found)
 											{
 												if (reader.MoveToFirstAttribute())
 												{
@@ -80,6 +83,7 @@ namespace httpserv
 													// rewind in order to continue on the same depth as user
 													reader.MoveToElement();
 												}
+												found = reader.ReadToNextSibling("authorization");
 											}
 										}
 									}
@@ -96,7 +100,7 @@ namespace httpserv
 			}
 			// Anonymous user
 			anonymousUser = new User("anonymous", "");
-			anonymousUser.IsAdmin = true;
+			anonymousUser.IsAdmin = false;
 			userList.Add("anonymous", anonymousUser);
 		}
 

@@ -96,7 +96,10 @@ namespace httpserv.Responses
 					}
 					catch (Exception e)
 					{
+						// The response is cut short or missing: report it and drop the connection.
 						Console.WriteLine(e.ToString());
+						mustCloseConnection = true;
+						return false;
 					}
 					finally
 					{

@@ -106,7 +106,8 @@ namespace httpserv.Services
 		{
 			Responses.Response rep = null;
 
-			if (Request.HttpMethod == "POST" || (Request.HttpMethod == "GET" && Request.AllParams["user"] != null))
+			// A request for the help page gets it from AuthentResponse, whatever its method.
+			if (Request.AllParams["help"] == null && (Request.HttpMethod == "POST" || (Request.HttpMethod == "GET" && Request.AllParams["user"] != null)))
 			{
 				// Fetch login/password
 				string username = Request.AllParams["user"];
@@ -144,7 +145,8 @@ namespace httpserv.Services
 					rep = new ErrorResponse(Request, Responses.Response.ResponseType.MOVED_PERMANENTLY);
 					rep.newLocation = "/";
 					string returnurl = Request.AllParams["returnurl"];
-					if (returnurl != null && returnurl != "")
+					// Only a path on this server is followed, so a login cannot lead to another site.
+					if (returnurl != null && returnurl.StartsWith("/") && !returnurl.StartsWith("//") && !returnurl.StartsWith("/\\"))
 					{
 						rep.newLocation = returnurl;
 					}

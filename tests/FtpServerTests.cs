@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using ftpserv;
 using httpserv;
 using Xunit;
@@ -65,13 +66,16 @@ namespace MobileConnect.Tests
                 Assert.StartsWith("250", client.Cmd("RNTO " + dir + "/sub/b.txt"));
                 Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "sub", "b.txt")));
                 Assert.Contains(" <DIR> sub\r\n", client.Retrieve("NLST", out reply));
-                Assert.StartsWith("250", client.Cmd("DELE sub/b.txt"));
-                Assert.StartsWith("250", client.Cmd("RMD sub"));
+                Assert.StartsWith("350", client.Cmd("RNFR sub"));
+                Assert.StartsWith("250", client.Cmd("RNTO box"));
+                Assert.StartsWith("250", client.Cmd("DELE box/b.txt"));
+                Assert.StartsWith("250", client.Cmd("RMD box"));
                 Assert.Empty(Directory.GetFileSystemEntries(dir));
                 Assert.Equal("221 Closing connection", client.Cmd("QUIT"));
             }
             using (var client = new FtpClient(usb))
             {
+                Assert.Equal("530 Invalid user name or password.", client.Cmd("PASS wrong"));
                 client.Cmd("USER admin");
                 Assert.Equal("530 Invalid user name or password.", client.Cmd("PASS wrong"));
                 Assert.Equal("503 Bad sequence of commands.", client.Cmd("NOOP"));
@@ -125,6 +129,14 @@ namespace MobileConnect.Tests
             File.SetLastWriteTimeUtc(Path.Combine(dir, "f.txt"), new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc));
             using (var client = LoggedIn())
             {
+                Assert.StartsWith("550", client.Cmd("LIST"));
+                Assert.StartsWith("550", client.Cmd("STOR g.txt"));
+                using (var unused = client.Pasv())
+                {
+                    client.Cmd("PASV");
+                    unused.ReceiveTimeout = 5000;
+                    Assert.Equal(0, unused.GetStream().Read(new byte[1], 0, 1));
+                }
                 Assert.StartsWith("200", client.Cmd("OPTS UTF8 ON"));
                 Assert.StartsWith("202", client.Cmd("OPTS MODE Z"));
                 Assert.StartsWith("200", client.Cmd("NOOP"));
@@ -170,6 +182,19 @@ namespace MobileConnect.Tests
                     Assert.EndsWith(" 1 f.txt\r\n", new StreamReader(data.GetStream()).ReadToEnd());
                     Assert.StartsWith("226", client.Reply());
                 }
+
+                // A passive channel is the control client's, even when another address connects first.
+                Match m = Regex.Match(client.Cmd("PASV"), @",(\d+),(\d+)\)");
+                int pasv = int.Parse(m.Groups[1].Value) * 256 + int.Parse(m.Groups[2].Value);
+                using (var other = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                using (var data = new TcpClient())
+                {
+                    other.Connect(usb, pasv);
+                    data.Connect(usb, pasv);
+                    Assert.StartsWith("150", client.Cmd("LIST"));
+                    Assert.EndsWith(" 1 f.txt\r\n", new StreamReader(data.GetStream()).ReadToEnd());
+                    Assert.Equal(0, other.GetStream().Read(new byte[1], 0, 1));
+                }
             }
             listener.Stop();
         }
@@ -186,6 +211,24 @@ namespace MobileConnect.Tests
                 Assert.Equal("0123456789", client.Retrieve("RETR r.txt", out reply));
                 Assert.StartsWith("226", client.Store("STOR r.txt", "ab", 2));
                 Assert.Equal("01ab", File.ReadAllText(Path.Combine(dir, "r.txt")));
+
+                // A transfer that the client breaks off leaves its file free for the next one.
+                File.WriteAllBytes(Path.Combine(dir, "big.bin"), new byte[8 << 20]);
+                using (var data = client.Pasv())
+                {
+                    Assert.StartsWith("150", client.Cmd("RETR big.bin"));
+                    data.GetStream().Read(new byte[1], 0, 1);
+                    data.LingerState = new LingerOption(true, 0);
+                }
+                Assert.StartsWith("550", client.Reply());
+                Assert.StartsWith("226", client.Store("STOR big.bin", "new"));
+                using (client.Pasv())
+                {
+                    client.Cmd("REST -1");
+                    Assert.StartsWith("150", client.Cmd("STOR big.bin"));
+                    Assert.StartsWith("550", client.Reply());
+                }
+                Assert.Equal("new", client.Retrieve("RETR big.bin", out reply));
             }
         }
     }

@@ -25,7 +25,10 @@ namespace ftpserv {
         }
         public void Close() {
             if ((this._client != null) && (this._client.Client != null)) {
-                this._client.Client.Shutdown(SocketShutdown.Both);
+                // A connect still pending has nothing to shut down.
+                if (this._client.Client.Connected) {
+                    this._client.Client.Shutdown(SocketShutdown.Both);
+                }
                 this._client.Client.Close();
             }
             if (this._stream != null) {
@@ -39,7 +42,8 @@ namespace ftpserv {
             }
         }
         public void BeginOpen() {
-            this._connectThread = new Thread(new ThreadStart(this.Open));
+            // A failed connect ends the thread quietly; WaitForConnection then answers false.
+            this._connectThread = new Thread(() => { try { this.Open(); } catch (Exception) { } });
             this._connectThread.Start();
         }
         /// <summary>
@@ -59,21 +63,21 @@ namespace ftpserv {
             return this._stream.Read(data, index, length);
         }
         /// <summary>
-        /// Returns true without waiting once connected; returns false at once if neither Open nor
-        /// BeginOpen has run. Otherwise a true Join only means the connect thread ended, which also
-        /// happens when Connect threw.
+        /// Returns true without waiting once connected and the stream is set; returns false at once
+        /// if neither Open nor BeginOpen has run. Otherwise it waits for the connect thread and
+        /// answers whether it connected.
         /// </summary>
         public bool WaitForConnection(int timeout) {
             if (this._connected) {
                 return true;
             }
-            if ((this._client != null) && (this._client.Client != null) && this._client.Client.Connected) {
+            if ((this._client != null) && (this._client.Client != null) && this._client.Client.Connected && (this._stream != null)) {
                 return true;
             }
             if (this._connectThread == null) {
                 return false;
             }
-            return this._connectThread.Join(timeout);
+            return this._connectThread.Join(timeout) && this._connected;
         }
         public void Write(byte[] data) {
             this.Write(data, 0, data.Length);

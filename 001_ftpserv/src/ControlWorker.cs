@@ -21,7 +21,7 @@ namespace ftpserv
 		public FtpServerWorker	ftpServerWorker;
 
 		IDataConnection			dataConnection;
-		string					username;
+		string					username = "";
 		string					password;
 		string					lastCmd;
 		string					lastParameters;
@@ -397,7 +397,10 @@ namespace ftpserv
 			
 						else if (cmd == "PASV") 
 						{
+							// A passive channel opened before and left unused is closed first.
+							if (dataConnection != null) dataConnection.Close();
 							PasvWorker dc = new PasvWorker(ftpServerWorker.serverIP);
+							dc.clientIP = clientIP;
 							dataConnection = dc;
 							int port = dc.Port;
 				
@@ -488,13 +491,14 @@ namespace ftpserv
 								ex.ToString();
 								sendResponse(strm, 550, "Error occurred: " + ex.Message);
 							}
-							dataConnection.Close();
+							if (dataConnection != null) dataConnection.Close();
 							dataConnection = null;
 			
 						}
 			
 						else if (cmd == "RETR" ) 
 						{
+							FileStream sr = null;
 							try 
 							{
 								dataConnection.WaitForConnection(4000);
@@ -513,7 +517,7 @@ namespace ftpserv
 								writeLog("RETRIEVE " + file);
 				
 								FileInfo fi = new FileInfo(file);
-                                FileStream sr = fi.OpenRead();
+                                sr = fi.OpenRead();
                                 sr.Position = restartPos;
 				
 								sendResponse(strm, 150, "Opening data connection");
@@ -537,57 +541,66 @@ namespace ftpserv
 							catch (Exception ex) 
 							{
 								ex.ToString();
+								if (sr != null) sr.Close();
 								sendResponse(strm, 550, "Access is denied");
 							}
 
-							dataConnection.Close();
+							if (dataConnection != null) dataConnection.Close();
 							dataConnection = null;
 						}
 
 						else if ( cmd == "STOR" ) 
 						{
-							dataConnection.WaitForConnection(4000);
-				
-							sendResponse(strm, 150, "Opening data connection");
-				
 							FileStream sw = null;
-
-							string file = null;
-							if ( parameters.StartsWith("/") ) file = getPhysicalDirectory("") + validatePathSyntax(parameters.TrimStart(new char[] {'/'}));
-							else file = getPhysicalDirectory(currentDirectory) + validatePathSyntax(parameters);
-
-							writeLog("STORE " + file);
-
-							if (lastCmd == "REST") 
+							try
 							{
-                                sw = File.Open(file, FileMode.Open, FileAccess.ReadWrite);
-								int restartPos = int.Parse(lastParameters);
-                                sw.Position = restartPos;
-                                sw.SetLength(restartPos);
-							} 
-							else 
-							{
-                                sw = File.Create(file);
-							}
+								dataConnection.WaitForConnection(4000);
 				
-							int n=0;
-							byte[] buffer = new byte[32*1024];
-							while(true) 
-							{
-								int read = dataConnection.Read(buffer, 0, buffer.Length);
-								if (read==0) 
+								sendResponse(strm, 150, "Opening data connection");
+				
+								string file = null;
+								if ( parameters.StartsWith("/") ) file = getPhysicalDirectory("") + validatePathSyntax(parameters.TrimStart(new char[] {'/'}));
+								else file = getPhysicalDirectory(currentDirectory) + validatePathSyntax(parameters);
+
+								writeLog("STORE " + file);
+
+								if (lastCmd == "REST") 
 								{
-									break;
+                                    sw = File.Open(file, FileMode.Open, FileAccess.ReadWrite);
+									int restartPos = int.Parse(lastParameters);
+                                    sw.Position = restartPos;
+                                    sw.SetLength(restartPos);
+								} 
+								else 
+								{
+                                    sw = File.Create(file);
 								}
-                                sw.Write(buffer, 0, read);
+				
+								int n=0;
+								byte[] buffer = new byte[32*1024];
+								while(true) 
+								{
+									int read = dataConnection.Read(buffer, 0, buffer.Length);
+									if (read==0) 
+									{
+										break;
+									}
+                                    sw.Write(buffer, 0, read);
 
-								n++; // for each 10 blocks, update last access
-								if (n%10==0) FtpServer.lastAccess = DateTime.Now;
+									n++; // for each 10 blocks, update last access
+									if (n%10==0) FtpServer.lastAccess = DateTime.Now;
+								}
+                                sw.Close();
+
+								sendResponse(strm, 226, "Transfer complete");
 							}
-                            sw.Close();
-
-							sendResponse(strm, 226, "Transfer complete");
-							dataConnection.Close();
+							catch (Exception ex)
+							{
+								ex.ToString();
+								if (sw != null) sw.Close();
+								sendResponse(strm, 550, "Access is denied");
+							}
+							if (dataConnection != null) dataConnection.Close();
 							dataConnection = null;
 						}
 
@@ -692,7 +705,9 @@ namespace ftpserv
                                 else dest = getPhysicalDirectory(currentDirectory) + validatePathSyntax(parameters);
 
                                 writeLog("RENAME " + path + " TO " + dest);               
-								fi.MoveTo(dest);
+                                // RNFR accepts a folder as well as a file.
+                                if (Directory.Exists(path)) Directory.Move(path, dest);
+                                else fi.MoveTo(dest);
 
 								sendResponse(strm, 250, "Requested file action okay");
 								}

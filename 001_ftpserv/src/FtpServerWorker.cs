@@ -36,15 +36,18 @@ namespace ftpserv {
         public void Dispose() {
             this.Stop();
 
-            foreach (WeakReference weakRef in this.threads) {
-                if (weakRef.IsAlive) {
-                    ((Thread)weakRef.Target).Abort();
+            // Locked as in run, which may still be adding a connection it just accepted.
+            lock (this.threads) {
+                foreach (WeakReference weakRef in this.threads) {
+                    if (weakRef.IsAlive) {
+                        ((Thread)weakRef.Target).Abort();
+                    }
                 }
-            }
 
-            foreach (WeakReference weakRef in this.workers) {
-                if (weakRef.IsAlive) {
-                    ((ControlWorker)weakRef.Target).Dispose();
+                foreach (WeakReference weakRef in this.workers) {
+                    if (weakRef.IsAlive) {
+                        ((ControlWorker)weakRef.Target).Dispose();
+                    }
                 }
             }
         }
@@ -74,8 +77,8 @@ namespace ftpserv {
 
         private void run() {
             try {
-                // Port 21 on the given address only; if binding fails the exception is swallowed
-                // and this worker never accepts.
+                // Port 21 on the given address only; if binding fails the exception is swallowed,
+                // bRunning is cleared and this worker never accepts.
                 this.lsn = new TcpListener(System.Net.IPAddress.Parse(this.serverIP), 21);
                 this.lsn.Start();
 
@@ -87,8 +90,10 @@ namespace ftpserv {
                         Thread t = new Thread(new ThreadStart(worker.run));
                         t.IsBackground = true;
                         t.Start();
-                        this.threads.Add(new WeakReference(t));
-                        this.workers.Add(new WeakReference(worker));
+                        lock (this.threads) {
+                            this.threads.Add(new WeakReference(t));
+                            this.workers.Add(new WeakReference(worker));
+                        }
 
                     } catch (Exception e) {
                         e.ToString();
@@ -99,6 +104,7 @@ namespace ftpserv {
 
             } catch (Exception e) {
                 e.ToString();
+                this.bRunning = false;
             }
         }
 

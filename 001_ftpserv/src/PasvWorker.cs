@@ -32,6 +32,11 @@ namespace ftpserv {
         public NetworkStream ns;
         public TcpClient tcpClient;
 
+        /// <summary>
+        /// The control client's address: only a connection from it is taken as the data channel.
+        /// </summary>
+        public string clientIP;
+
         bool isRunning;
 
         public PasvWorker(string listeningInterfaceIP) {
@@ -71,13 +76,19 @@ namespace ftpserv {
         }
 
         /// <summary>
-        /// Meant for thread t; the listener is stopped right after the first accept so no second
-        /// client can attach on this port.
+        /// Meant for thread t; connections from other addresses than clientIP are closed, and the
+        /// listener is stopped right after the control client's so no second client can attach on
+        /// this port.
         /// </summary>
         public void run() {
             isRunning = true;
             try {
-                this.tcpClient = this.lsn.AcceptTcpClient();
+                TcpClient client = this.lsn.AcceptTcpClient();
+                while (httpserv.Utils.ClientIP.getClientIP(client) != this.clientIP) {
+                    client.Close();
+                    client = this.lsn.AcceptTcpClient();
+                }
+                this.tcpClient = client;
                 this.ns = this.tcpClient.GetStream();
                 this.lsn.Stop();
             } catch (Exception e) {
@@ -127,17 +138,17 @@ namespace ftpserv {
         }
 
         /// <summary>
-        /// Join only says the accept thread ended; it returns true even if the accept failed and ns
-        /// is still null.
+        /// Waits for the accept thread, then answers whether it left a stream to use: false when the
+        /// accept failed.
         /// </summary>
         public bool WaitForConnection(int timeout) {
-            if ((this.tcpClient != null) && (this.tcpClient.Client != null) && this.tcpClient.Client.Connected) {
+            if ((this.tcpClient != null) && (this.tcpClient.Client != null) && this.tcpClient.Client.Connected && (this.ns != null)) {
                 return true;
             }
             if (this.t == null) {
                 return false;
             }
-            return this.t.Join(timeout);
+            return this.t.Join(timeout) && (this.ns != null);
         }
 
         public void Write(byte[] data) {

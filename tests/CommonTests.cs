@@ -111,6 +111,12 @@ namespace MobileConnect.Tests
             Assert.EndsWith("[Warn]  disk low -- Ex: full", raised);
             Assert.Equal(new[] { raised }, File.ReadAllLines(file));
             Assert.Equal(new[] { raised }, logger.Entries);
+
+            ErrorLogger.DebugFormatted("copied {0} of {1}", 3, 4);
+            Assert.EndsWith("[Debug]  copied 3 of 4", raised);
+            System.Threading.Tasks.Parallel.For(0, 200, i => logger.AddEntry("entry " + i));
+            Assert.Equal(202, logger.Entries.Count);
+            Assert.Equal(202, File.ReadAllLines(file).Length);
             ErrorLogger.Logger = null;
         }
 

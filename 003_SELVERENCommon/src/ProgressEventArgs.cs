@@ -11,8 +11,8 @@ namespace SELVEREN.Common
 
         public ProgressEventArgs(long current, long total, string status)
         {
-            // CurrentWork is capped at total, but ProgressPercent below still uses the raw
-            // current, so 150 of 100 gives 150 percent.
+            // CurrentWork is capped at total, and ProgressPercent below uses it, so 150 of 100
+            // gives 100 percent.
             CurrentWork = (current > total) ? total : current;
             TotalWork = total;
             Status = status;
@@ -23,7 +23,7 @@ namespace SELVEREN.Common
             }
             else
             {
-                this.ProgressPercent = (((double)current) / ((double)total)) * 100;
+                this.ProgressPercent = (((double)CurrentWork) / ((double)total)) * 100;
             }
         }
 

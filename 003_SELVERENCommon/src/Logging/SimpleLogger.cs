@@ -54,10 +54,11 @@ namespace SELVEREN.Common.Logging
 		{
 			get
 			{
-				// The lazy creation has no lock, so two threads can each create an instance.
+				// Two threads may each create an instance, but only the first one stored is ever
+				// handed out.
 				if (_instance == null)
 				{
-					return _instance = new SimpleLogger();
+					System.Threading.Interlocked.CompareExchange(ref _instance, new SimpleLogger(), null);
 				}
 
 				return _instance;
@@ -131,15 +132,20 @@ namespace SELVEREN.Common.Logging
             // The entry gets only a long time-of-day stamp, with no date.
             entry = string.Format("[{0}] {1}", DateTime.Now.ToLongTimeString(), entry);
 
-            Entries.Add(entry);
-  
-            if (_logFile != null)
+            // One entry at a time, so threads logging together neither lose entries nor meet on
+            // the open file.
+            lock (this)
             {
-                // The file is opened and closed for each entry, so the log on disk stays current
-                // after every call.
-                var logWriter = File.AppendText(_logFile);
-                logWriter.WriteLine(entry);
-                logWriter.Close();
+                Entries.Add(entry);
+  
+                if (_logFile != null)
+                {
+                    // The file is opened and closed for each entry, so the log on disk stays current
+                    // after every call.
+                    var logWriter = File.AppendText(_logFile);
+                    logWriter.WriteLine(entry);
+                    logWriter.Close();
+                }
             }
 
             // Handlers run on the calling thread after the entry is stored in memory and in the
@@ -232,12 +238,12 @@ namespace SELVEREN.Common.Logging
 
 
         /// <summary>
-        /// args is ignored, so the message is written without formatting.
+        /// The message is formatted with args, as string.Format does.
         /// </summary>
         public void DebugFormatted(string errorString, params object[] args)
         {
             if (Logger != null)
-                Write("[Debug]  " + errorString);
+                Write("[Debug]  " + string.Format(errorString, args));
         }
 
 
@@ -258,7 +264,7 @@ namespace SELVEREN.Common.Logging
         public void ErrorFormatted(string errorString, params object[] args)
         {
             if (Logger != null)
-                Write("[Error]  " + errorString);
+                Write("[Error]  " + string.Format(errorString, args));
         }
 
 
@@ -279,7 +285,7 @@ namespace SELVEREN.Common.Logging
         public void FatalFormatted(string message, params object[] args)
         {
             if (Logger != null)
-                Write("[Fatal]  " + message);
+                Write("[Fatal]  " + string.Format(message, args));
         }
 
 
@@ -300,7 +306,7 @@ namespace SELVEREN.Common.Logging
         public void InfoFormatted(string message, params object[] args)
         {
             if (Logger != null)
-                Write("[Info]  " + message);
+                Write("[Info]  " + string.Format(message, args));
         }
 
 
@@ -321,7 +327,7 @@ namespace SELVEREN.Common.Logging
         public void WarnFormatted(string message, params object[] args)
         {
             if (Logger != null)
-                Write("[Warn]  " + message);
+                Write("[Warn]  " + string.Format(message, args));
         }
 
         #endregion

@@ -72,6 +72,8 @@ namespace MobileConnect.Tests
         {
             Assert.Equal("An error occurred while creating the shortcut: Invalid argument: --bogus", Run("--bogus").Trim());
             Assert.Equal(-1, Console.In.Peek());
+            Assert.Equal("An error occurred while creating the shortcut: Invalid argument: --bogus", Run("--silent", "--bogus").Trim());
+            Assert.Equal('\n', Console.In.Peek());
         }
     }
 }

@@ -31,6 +31,10 @@ namespace IWshRuntimeLibrary
 
         public string TargetPath { get; set; }
 
+        void IWshShortcut._VtblGap1_9() { }
+
+        void IWshShortcut._VtblGap2_5() { }
+
         public void Save()
         {
             File.WriteAllText(fullName, TargetPath);

@@ -6,8 +6,10 @@ using System.Runtime.CompilerServices;
 namespace IWshRuntimeLibrary
 {
     /// <summary>
-    /// Only the members this program calls are declared; the DispIds, not the declaration order,
-    /// bind each member to the COM object.
+    /// Only the members this program calls are declared. The interface is dual, so calls go by
+    /// vtable slot: the _VtblGap members hold the slots of the members left out (Arguments,
+    /// Description, Hotkey, IconLocation and RelativePath before TargetPath; WindowStyle,
+    /// WorkingDirectory and Load before Save).
     /// </summary>
     [DefaultMember("FullName")]
     [ComImport]
@@ -17,8 +19,11 @@ namespace IWshRuntimeLibrary
     {
         [DispId(0)]
         string FullName { [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+        void _VtblGap1_9();
         [DispId(1005)]
         string TargetPath { [MethodImpl(MethodImplOptions.InternalCall), DispId(1005)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1005)] [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+
+        void _VtblGap2_5();
 
         /// <summary>
         /// Save has no parameters here and writes the shortcut to the path given to CreateShortcut.

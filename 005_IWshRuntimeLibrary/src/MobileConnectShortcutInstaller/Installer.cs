@@ -12,9 +12,9 @@ namespace MobileConnectShortcutInstaller
 
         static void Main(string[] args)
         {
+            bool silent = false;
             try
             {
-                bool silent = false;
 
                 // Simple arg parsing
                 for (int i = 0; i < args.Length; i++)
@@ -64,9 +64,9 @@ namespace MobileConnectShortcutInstaller
             catch (Exception e)
             {
                 Console.WriteLine("An error occurred while creating the shortcut: " + e.Message);
-                // Waits for Enter so the message stays visible in a console window; in silent mode
-                // this can block an unattended run.
-                Console.ReadLine();
+                // Waits for Enter so the message stays visible in a console window; a silent run
+                // is unattended and ends at once.
+                if (!silent) Console.ReadLine();
             }
         }
 

@@ -121,6 +121,8 @@ namespace MobileConnect.Tests
         public void FirstRunAsksForTheEulaOnceThenForThePassword()
         {
             string users = File.ReadAllText(Users);
+            using (new FileStream(Users, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.False(AppInstance.isPasswordNotEmpty());
             try
             {
                 using (var window = new TestWindow(eulaAccepted: false))

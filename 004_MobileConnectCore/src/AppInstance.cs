@@ -133,12 +133,13 @@ namespace MobileConnect.Core
 
 		public static bool isPasswordNotEmpty()
 		{
-			// Defaults to true, so a missing or unreadable users.xml counts as having a password.
+			// Defaults to true, so a missing or unreadable users.xml counts as having a password. The
+			// file is only read, so a read-only file or one another reader holds open is read too.
 			bool notEmpty = true;
 	
 			try
 			{
-				System.IO.FileStream fs = System.IO.File.Open(AppPath.getAppPath() + "/res/users.xml", System.IO.FileMode.Open);
+				System.IO.FileStream fs = System.IO.File.Open(AppPath.getAppPath() + "/res/users.xml", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
 				System.IO.StreamReader sr = new System.IO.StreamReader(fs);
 				string data = sr.ReadToEnd();
 				// Any user entry with an empty password attribute makes the whole result false.

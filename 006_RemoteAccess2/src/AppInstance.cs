@@ -82,7 +82,7 @@ namespace RemoteAccess2
             bool b = true;
             try
             {
-                FileStream fs = File.Open(Util.AppPath.getAppPath() + "/res/users.xml", FileMode.Open);
+                FileStream fs = File.Open(Util.AppPath.getAppPath() + "/res/users.xml", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 StreamReader fileReader = new StreamReader(fs);
                 String content = fileReader.ReadToEnd();
                 // Any user entry with an empty password attribute makes this false. A missing or

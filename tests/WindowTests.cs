@@ -438,8 +438,16 @@ namespace MobileConnect.Tests
                 window.Click("btnEnable_Click");
                 Thread.Sleep(1500);
                 Assert.True(AppInstance.isRunning);
-                AppInstance.LastAccess = FtpServer.lastAccess = DateTime.Now.AddMinutes(-2);
+                lock (window.Window)
+                {
+                    AppInstance.LastAccess = FtpServer.lastAccess = DateTime.Now.AddMinutes(-2);
+                    Thread.Sleep(6000);
+                    // The power thread now waits for the window's lock; Disable, pressed meanwhile, waits too.
+                    window.Window.BeginInvoke((Action)(() => typeof(MainWindow).GetMethod("btnDisable_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window.Window, new object[] { null, EventArgs.Empty })));
+                    Thread.Sleep(500);
+                }
                 Assert.True(TestWindow.Until(() => !AppInstance.isRunning, 8000));
+                Assert.True(window.Window.BeginInvoke((Action)(() => { })).AsyncWaitHandle.WaitOne(5000));
                 Assert.False(WebServing());
             }
         }

@@ -136,8 +136,8 @@ namespace RemoteAccess2
                 string strHostName = Dns.GetHostName();
                 IPHostEntry hostEntry = Dns.GetHostEntry(strHostName);
                 ipaddress = "";
-                // Only IPv4 entries are counted. A later loopback entry resets isConnected to
-                // false even after a real address set it.
+                // Only IPv4 entries other than loopback are counted; the not-connected text is shown
+                // only when there is none.
                 for (int i = 0; i < hostEntry.AddressList.Length; i++)
                 {
                     if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
@@ -147,12 +147,11 @@ namespace RemoteAccess2
                             ipaddress += hostEntry.AddressList[i].ToString() + " ";
                             isConnected = true;
                         }
-                        else
-                        {
-                            ipaddress += httpserv.Languages.getText("notconnected");
-                            isConnected = false;
-                        }
                     }
+                }
+                if (!isConnected)
+                {
+                    ipaddress += httpserv.Languages.getText("notconnected");
                 }
             }
         }

@@ -585,7 +585,9 @@ namespace RemoteAccess2
                     {
                         if (MobileConnect.Core.AppInstance.LastAccess.AddMinutes(Settings.sleepTimeout) < DateTime.Now)
                         {
-                            disable();
+                            // Posted to the window's thread: called here, under the lock, its wait
+                            // for that thread could meet the thread waiting for the lock.
+                            this.BeginInvoke((noParamDlg)disable);
                         }
                         else
                         {
@@ -796,9 +798,12 @@ namespace RemoteAccess2
                         fs = 7;
                         fs2 = 6;
                     }
+                    // The fonts are freed after each paint; the white brush is the shared one.
+                    using Font statusFont = new Font(FontFamily.GenericSerif, fs2,FontStyle.Bold );
+                    using Font addressFont = new Font(FontFamily.GenericSansSerif, fs,FontStyle.Bold );
                     backGraphics.DrawString(
-                    MobileConnect.Core.AppInstance.isRunning ? "Enabled" : "Disabled", new Font(FontFamily.GenericSerif, fs2,FontStyle.Bold ), new SolidBrush(Color.White), new RectangleF((float)(55/skale), (float)(45/skale), (float)(400/skale), 30/skale));
-                    backGraphics.DrawString(MobileConnect.Core.AppInstance.isRunning ? IpUtils.USB_IP : "Disconnected", new Font(FontFamily.GenericSansSerif, fs,FontStyle.Bold ), new SolidBrush(Color.White), new RectangleF((float)(65 / skale), (float)(270 / skale), (float)(400 / skale), 70 / skale));
+                    MobileConnect.Core.AppInstance.isRunning ? "Enabled" : "Disabled", statusFont, Brushes.White, new RectangleF((float)(55/skale), (float)(45/skale), (float)(400/skale), 30/skale));
+                    backGraphics.DrawString(MobileConnect.Core.AppInstance.isRunning ? IpUtils.USB_IP : "Disconnected", addressFont, Brushes.White, new RectangleF((float)(65 / skale), (float)(270 / skale), (float)(400 / skale), 70 / skale));
 
                     e.Graphics.DrawImage(backBuffer, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel);
 

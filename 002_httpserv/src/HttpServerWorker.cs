@@ -24,6 +24,7 @@ namespace httpserv
         TcpClient cltSocket;
         NetworkStream strmClient;
         public Thread t;
+        Timer tim;
         int threadId = threadNb++;
 
         public HttpServerWorker(HttpServer parent, TcpClient cltSocket)
@@ -102,7 +103,7 @@ namespace httpserv
                         // Fires every 5000 ms while the header is read, so a client that stops
                         // sending is dropped. It is re-armed for each request on a kept-alive
                         // connection.
-                        Timer tim = new Timer(TimerTimeOut, pto, RECEIVE_TIMEOUT, RECEIVE_TIMEOUT);
+                        tim = new Timer(TimerTimeOut, pto, RECEIVE_TIMEOUT, RECEIVE_TIMEOUT);
 
                         // Reads until the sequence \r\n\r\n, that is four bytes in strict
                         // alternation. Any other byte resets the counter to 0.
@@ -186,6 +187,8 @@ namespace httpserv
             }
             finally
             {
+                // The watchdog of a header read that ended early is stopped here.
+                if (tim != null) tim.Dispose();
                 closeConnection();
                 ServerInstance.WriteToEventLog(-1, "Connection closed (CLOSE)");
                 lock (ServerInstance.threads) ServerInstance.threads.Remove(t);

@@ -181,7 +181,7 @@ namespace MobileConnect.Core
 			if(IpUtils.getIPInfo())
 			{
 				// Scales a 0-255 signal to a percentage, e.g. 204 / 2.55 = 80.
-				int perc = (int)((float)IpUtils.wifiSignal / 2.55);
+				int perc = (int)(IpUtils.wifiSignal / 2.55);
 				isConnected = true;
 				// Wi-Fi wins; the USB address is shown only when there is no Wi-Fi address.
 				if(IpUtils.WIFI_IP != null)

@@ -118,7 +118,7 @@ namespace RemoteAccess2
             {
                 // Scales the 0-255 signal value to a percentage, e.g. 255 / 2.55 = 100 and 128 /
                 // 2.55 gives 50 after truncation.
-                int wifiSignal = (int)((float)IpUtils.wifiSignal / 2.55);
+                int wifiSignal = (int)(IpUtils.wifiSignal / 2.55);
                 isConnected = true;
                 // WIFI takes priority. A USB address is shown only when there is no WIFI address,
                 // yet isConnected is already true either way.

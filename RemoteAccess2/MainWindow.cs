@@ -448,7 +448,7 @@ namespace RemoteAccess2
                 h *= 2;
 
             int offset = 0;
-            int h2 = (int)(h * 1.0);
+            int h2 = h;
             for (int i = 0; i < buttons.Count; i++)
             {
                 ButtonEx btn = buttons[i];
@@ -802,8 +802,8 @@ namespace RemoteAccess2
                     using Font statusFont = new Font(FontFamily.GenericSerif, fs2,FontStyle.Bold );
                     using Font addressFont = new Font(FontFamily.GenericSansSerif, fs,FontStyle.Bold );
                     backGraphics.DrawString(
-                    MobileConnect.Core.AppInstance.isRunning ? "Enabled" : "Disabled", statusFont, Brushes.White, new RectangleF((float)(55/skale), (float)(45/skale), (float)(400/skale), 30/skale));
-                    backGraphics.DrawString(MobileConnect.Core.AppInstance.isRunning ? IpUtils.USB_IP : "Disconnected", addressFont, Brushes.White, new RectangleF((float)(65 / skale), (float)(270 / skale), (float)(400 / skale), 70 / skale));
+                    MobileConnect.Core.AppInstance.isRunning ? "Enabled" : "Disabled", statusFont, Brushes.White, new RectangleF(55/skale, 45/skale, 400/skale, 30/skale));
+                    backGraphics.DrawString(MobileConnect.Core.AppInstance.isRunning ? IpUtils.USB_IP : "Disconnected", addressFont, Brushes.White, new RectangleF(65 / skale, 270 / skale, 400 / skale, 70 / skale));
 
                     e.Graphics.DrawImage(backBuffer, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel);
 

@@ -23,7 +23,7 @@ namespace SELVEREN.Common
             }
             else
             {
-                this.ProgressPercent = (((double)CurrentWork) / ((double)total)) * 100;
+                this.ProgressPercent = (double)CurrentWork / total * 100;
             }
         }
 

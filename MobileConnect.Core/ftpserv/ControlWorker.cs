@@ -100,9 +100,7 @@ namespace ftpserv
 			}
 
 			byte[] allBytes = ms.GetBuffer();
-			string s = null;
-			s = System.Text.Encoding.UTF8.GetString(allBytes, 0, (int)ms.Length);
-			return s;
+			return System.Text.Encoding.UTF8.GetString(allBytes, 0, (int)ms.Length);
 		}
 
 		/// <summary>
@@ -820,8 +818,7 @@ namespace ftpserv
 		public static string getDate(DateTime dt)
 		{
 			//03-08-04  05:09PM
-			string date = dt.ToString("MM-dd-yy hh:mmtt", CultureInfo.InvariantCulture);
-			return date;
+			return dt.ToString("MM-dd-yy hh:mmtt", CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>

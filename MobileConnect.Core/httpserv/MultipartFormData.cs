@@ -146,7 +146,7 @@ namespace httpserv
 						ms.SetLength(0);
 						bool lastWasR = false;
 						bool notfinished = true;
-						while (index < len && notfinished != false)
+						while (index < len && notfinished)
 						{
 							byte receivedByte = ReadByte(ns);
 							if (receivedByte == 13)

@@ -192,8 +192,7 @@ namespace httpserv
 		{
 			System.Security.Cryptography.SHA1 serv = System.Security.Cryptography.SHA1.Create();
 			byte[] data = System.Text.Encoding.UTF8.GetBytes(txt);
-			byte[] result;
-			result = serv.ComputeHash(data);
+			byte[] result = serv.ComputeHash(data);
 			string passwd_hash = "";
 			for (int i = 0; i < result.Length; i++)
 			{

@@ -89,7 +89,7 @@ namespace httpserv.Responses
 							if (reverse)
 							{
 								for (int i = 0; i < r2; i++)
-									buffer[i] = (byte)~(int)buffer[i];
+									buffer[i] = (byte)~buffer[i];
 							}
 							ns.Write(buffer, 0, r2);
 						}

@@ -113,8 +113,7 @@ namespace httpserv.Services
             // resourcespath ends with "/" and path starts with "/", so the joined path has a
             // double slash.
             toRun += path;
-            FileResponse resp2;
-            resp2 = new FileResponse(this.Request, toRun, must_deploy);
+            FileResponse resp2 = new FileResponse(this.Request, toRun, must_deploy);
             resp2.sDateModified = this.Request.sIfModified;
             resp2.allowCache = true;
             this.response = resp2;

@@ -210,17 +210,17 @@ namespace httpserv
 
         public delegate bool dlgIpAuth(String ip);
 
-        private dlgIpAuth d;
+        private dlgIpAuth ipAuth;
 
         public event dlgIpAuth IpAuth
         {
 
             // Synchronized accessors lock on this instance, so adding and removing handlers from
-            // different threads cannot lose an update to d.
+            // different threads cannot lose an update to ipAuth.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { d += value; }
+            add { ipAuth += value; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { d -= value; }
+            remove { ipAuth -= value; }
         }
 
         public bool isAuthorizedIp(string ip)
@@ -235,7 +235,7 @@ namespace httpserv
                 lock (this.authorizedIPs) if (this.authorizedIPs.Contains(ip)) return true;
                 // Throws if no IpAuth handler is attached. With several handlers, only the last
                 // handler's return value decides.
-                if (d(ip))
+                if (ipAuth(ip))
                 {
                     lock (this.authorizedIPs) this.authorizedIPs.Add(ip);
                     return true;
